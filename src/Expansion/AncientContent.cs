@@ -149,7 +149,7 @@ internal static class AncientEffects {
         var effect = Find("TracerBarrage", "TracerBarrage2");
         if (effect != RoR2.EffectIndex.Invalid) RoR2.EffectManager.SpawnEffect(effect, new() { start = from, origin = to, scale = 1f }, true);
     }
-    internal static void Show(RoR2.CharacterBody body, AncientPower power, Vector3 position, float radius, bool shard) {
+    internal static void Show(RoR2.CharacterBody body, AncientPower power, Vector3 position, float radius, bool shard = false) {
         if (!CanShow(body)) return;
         // A body not listed here gets Invalid and shows nothing. A second name is a fallback.
         var effect = AncientUpgrades.BodyName(body) switch {

@@ -2,7 +2,7 @@ using System;
 
 namespace QualityOfRoR2.Expansion {
   internal static class AncientPowerRules {
-    internal static float Strength(int stacks, bool shard) {
+    internal static float Strength(int stacks, bool shard = false) {
       // Each copy past the first adds .35, or .2 with shard: 3 copies give 1.7 (1.4). Zero or
       // negative stacks give 0.
       return stacks <= 0 ? 0f : 1f + (shard ? .2f : .35f) * (Math.Min(stacks, 10000) - 1);

@@ -51,5 +51,12 @@ namespace QualityOfRoR2.Expansion {
         ["Enforcer2Body"] = new AncientPowerSpec[] { P(AncientPower.Bulwark, "Return to Sender", "Special activation raises a directional guard for 4s. It intercepts up to 12 hostile projectiles within 10m in front of you. Each interception group returns a 160% damage seeking counter-shot; checks occur every 0.4s."), P(AncientPower.ShieldGuard, "Phalanx", "Utility activation deploys 3 projectile-interception pulses along your route. Each removes up to 12 hostile projectiles within 7m and grants nearby allies 4% maximum-health barrier.") },
         ["HereticBody"] = new AncientPowerSpec[] { P(AncientPower.Crosscut, "Ruinous Echo", "Special hits cause 3 delayed ruin echoes, each dealing 160% damage within 4m. One sequence every 0.8s."), P(AncientPower.VoidWake, "Vanishing Wake", "Shadowfade leaves a gravity echo at departure and arrival, each dealing 180% damage and pulling enemies within 7m.") }
       };
+    /// <summary>
+    /// The body's scepter spec, or its shard spec (the second) when shard is set. Null for a body
+    /// the roster does not list.
+    /// </summary>
+    internal static AncientPowerSpec Find(string body, bool shard) {
+      return Roster.TryGetValue(body, out var specs) ? specs[shard ? 1 : 0] : null;
+    }
   }
 }
