@@ -177,14 +177,4 @@ namespace QualityOfRoR2.Tests
             Assert.ThrowsAny<System.Xml.XmlException>(() => HeroClearRecords.ReadSaved(path));
         }
     }
-
-    internal static class Temp
-    {
-        internal static string Folder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "qor-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-    }
 }

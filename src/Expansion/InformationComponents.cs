@@ -31,7 +31,7 @@ namespace QualityOfRoR2.Expansion
         internal static string Append(TooltipProvider tip, string written, string facts)
         {
             var own = written != null && tip.overrideBodyText == written;
-            if (facts == null) { if (own) tip.overrideBodyText = null; return null; }
+            if (facts == null) { if (own) tip.overrideBodyText = ""; return null; }
             var body = own || string.IsNullOrEmpty(tip.overrideBodyText) ? Language.GetString(tip.bodyToken) : tip.overrideBodyText;
             return tip.overrideBodyText = body + facts;
         }
@@ -178,7 +178,7 @@ namespace QualityOfRoR2.Expansion
                 if (!tip) tip = Button.gameObject.AddComponent<TooltipProvider>();
             }
             // A tooltip added here follows the button's current option, as buttons are reused.
-            if (ownsTip) { tip.titleToken = item.nameToken; tip.bodyToken = item.descriptionToken; tip.overrideBodyText = null; }
+            if (ownsTip) { tip.titleToken = item.nameToken; tip.bodyToken = item.descriptionToken; tip.overrideBodyText = ""; }
             if (!tweaks)
             {
                 var body = string.IsNullOrEmpty(tip.overrideBodyText) ? Language.GetString(tip.bodyToken) : tip.overrideBodyText;
