@@ -105,8 +105,9 @@ namespace RoR2
         void OnEnable() => instancesList.Add(this);
         void OnDisable() => instancesList.Remove(this);
         void Start() => global::On.RoR2.PreGameRuleVoteController.StartChain(self => self.StartPlain())(this);
-        // Every rule starts without a vote.
-        void StartPlain() { votes = Enumerable.Repeat(-1, RuleCatalog.ruleCount).ToArray(); }
+        void StartPlain() => SizeVotes();
+        // Every rule not yet voted on starts without a vote.
+        void SizeVotes() { if (votes.Length < RuleCatalog.ruleCount) { int old = votes.Length; Array.Resize(ref votes, RuleCatalog.ruleCount); for (int i = old; i < votes.Length; i++) votes[i] = -1; } }
 
         public int GetVote(int ruleIndex) => ruleIndex >= 0 && ruleIndex < votes.Length ? votes[ruleIndex] : -1;
 
@@ -116,7 +117,7 @@ namespace RoR2
         {
             RuleDef rule = RuleCatalog.GetRuleDef(ruleIndex);
             if (rule == null || choiceValue < -1 || choiceValue >= rule.choices.Count) return;
-            if (votes.Length < RuleCatalog.ruleCount) { int old = votes.Length; Array.Resize(ref votes, RuleCatalog.ruleCount); for (int i = old; i < votes.Length; i++) votes[i] = -1; }
+            SizeVotes();
             votes[ruleIndex] = choiceValue;
             if (PreGameController.instance) PreGameController.instance.ResolveChoices();
         }
