@@ -109,6 +109,7 @@ namespace QualityOfRoR2.Tests
             Assert.Equal(1, AncientRules.Inherited(5, 0.5f, 10, 1));
             Assert.Equal(0, AncientRules.Inherited(5, float.NaN, 10, 10));
             Assert.Equal(5, AncientRules.Inherited(5, 4f, 10, 10));
+            Assert.Equal(1, AncientRules.Inherited(10, 0.1f, 10, 10));
             Assert.Equal(1.7f, AncientPowerRules.Strength(3, false), 3);
             Assert.Equal(1.4f, AncientPowerRules.Strength(3, true), 3);
             Assert.Equal(0f, AncientPowerRules.Strength(0, false));

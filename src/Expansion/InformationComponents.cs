@@ -115,7 +115,7 @@ namespace QualityOfRoR2.Expansion
                 NativeWidgets.Stretch(label.rectTransform, 0f, -.6f, 1f, 0f);
             }
             label.enabled = show;
-            // Under ten seconds one decimal is shown: 4.25 s reads "4.2", 12.7 s reads "13".
+            // Under ten seconds one decimal is shown: 4.2 s reads "4.2", 12.7 s reads "13".
             if (show) label.text = left < 10f ? left.ToString("0.0") : left.ToString("0");
         }
     }
