@@ -22,7 +22,6 @@ namespace UnityEngine
         public bool useWorldSpace = true, loop; public float widthMultiplier = 1; public Color startColor = Color.white, endColor = Color.white;
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
     }
     public class Collider : Component
     {

@@ -37,7 +37,6 @@ namespace UnityEngine
         public int GetSiblingIndex() => parentT?.children.IndexOf(this) ?? 0;
         public void SetSiblingIndex(int i) { if (parentT == null) return; var l = parentT.children; l.Remove(this); l.Insert(Mathf.Clamp(i, 0, l.Count), this); }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
 
         public virtual Vector3 localPosition { get => pos; set => pos = value; }

@@ -1,5 +1,5 @@
 // Stand-in for the game: CharacterMaster (the persistent side of a character: body spawning and respawning, money,
-// team, deployables), MinionOwnership with its groups, Deployable, and PlayerCharacterMasterController (input polling).
+// team, deployable limits), MinionOwnership with its groups, and PlayerCharacterMasterController (input polling).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -18,7 +18,6 @@ namespace RoR2
         [SerializeField] TeamIndex _teamIndex = TeamIndex.Neutral;
         CharacterBody body;
         bool lostBodyToDeath;
-        readonly List<(Deployable deployable, DeployableSlot slot)> deployables = new List<(Deployable, DeployableSlot)>();
         public uint money { get; set; }
         public TeamIndex teamIndex { get => _teamIndex; set { _teamIndex = value; if (body) body.teamComponent.teamIndex = value; } }
         public Inventory inventory => GetComponent<Inventory>();
@@ -61,22 +60,6 @@ namespace RoR2
 
         public int GetDeployableSameSlotLimit(DeployableSlot slot) => global::On.RoR2.CharacterMaster.GetDeployableSameSlotLimitChain((self, s) => self.GetDeployableSameSlotLimitPlain(s))(this, slot);
         int GetDeployableSameSlotLimitPlain(DeployableSlot slot) => slot == DeployableSlot.EngiTurret ? 2 : 1;
-        public int GetDeployableCount(DeployableSlot slot) => deployables.FindAll(d => d.slot == slot && d.deployable).Count;
-        // Deploying past the slot's limit removes the oldest deployable of that slot.
-        public void AddDeployable(Deployable deployable, DeployableSlot slot)
-        {
-            deployable.ownerMaster = this; deployables.RemoveAll(d => !d.deployable); deployables.Add((deployable, slot));
-            while (GetDeployableCount(slot) > GetDeployableSameSlotLimit(slot))
-            {
-                var oldest = deployables.Find(d => d.slot == slot);
-                deployables.Remove(oldest); Destroy(oldest.deployable.gameObject);
-            }
-        }
-    }
-
-    public class Deployable : MonoBehaviour
-    {
-        public CharacterMaster ownerMaster;
     }
 
     public class MinionOwnership : NetworkBehaviour

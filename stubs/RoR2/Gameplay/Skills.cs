@@ -76,7 +76,6 @@ namespace RoR2
     public class SkillLocator : MonoBehaviour
     {
         public GenericSkill primary, secondary, utility, special;
-        public GenericSkill GetSkill(SkillSlot slot) => slot switch { SkillSlot.Primary => primary, SkillSlot.Secondary => secondary, SkillSlot.Utility => utility, SkillSlot.Special => special, _ => null };
     }
 
     public class InputBankTest : MonoBehaviour

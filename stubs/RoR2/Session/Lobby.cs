@@ -77,17 +77,6 @@ namespace RoR2
                 if (best >= 0) readOnlyRuleBook.ApplyChoice(rule.choices[best]);
             }
         }
-
-        // Server: the lobby launches its game mode with the voted rules and a new seed.
-        public void StartRun()
-        {
-            Run prefab = GameModeCatalog.GetGameModePrefabComponent(gameModeIndex);
-            if (NetworkServer.active && NetworkSession.instance && prefab)
-            {
-                ResolveChoices();
-                NetworkSession.instance.BeginRun(prefab, readOnlyRuleBook, prefab.GenerateSeedForNewRun());
-            }
-        }
     }
 
     public class PreGameRuleVoteController : NetworkBehaviour

@@ -39,8 +39,6 @@ namespace RoR2.UI
     {
         public string titleToken = "", bodyToken = "", overrideTitleText = "", overrideBodyText = "";
         public Color titleColor = Color.white, bodyColor = Color.white;
-        public string titleText => string.IsNullOrEmpty(overrideTitleText) ? Language.GetString(titleToken) : overrideTitleText;
-        public string bodyText => string.IsNullOrEmpty(overrideBodyText) ? Language.GetString(bodyToken) : overrideBodyText;
     }
 
     // Writes its token's text into the label on the same object when it starts or is re-enabled.

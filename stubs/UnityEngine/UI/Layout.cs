@@ -74,9 +74,6 @@ namespace UnityEngine.UI
             }
             return best;
         }
-        public static float GetMinWidth(RectTransform r) => Get(r, e => e.minWidth, 0);
         public static float GetMinHeight(RectTransform r) => Get(r, e => e.minHeight, 0);
-        public static float GetPreferredWidth(RectTransform r) => Math.Max(GetMinWidth(r), Get(r, e => e.preferredWidth, 0));
-        public static float GetPreferredHeight(RectTransform r) => Math.Max(GetMinHeight(r), Get(r, e => e.preferredHeight, 0));
     }
 }

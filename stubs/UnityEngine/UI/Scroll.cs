@@ -49,9 +49,6 @@ namespace UnityEngine.UI
         void Hook(Scrollbar b, int axis) { if (!b) return; b.SetValueWithoutNotify(m_Normalized[axis]); b.onValueChanged.AddListener(axis == 0 ? (UnityAction<float>)OnH : OnV); }
         void Unhook(Scrollbar b) { if (b) { b.onValueChanged.RemoveListener(OnH); b.onValueChanged.RemoveListener(OnV); } }
         void OnH(float v) => SetAxis(0, v); void OnV(float v) => SetAxis(1, v);
-        public Vector2 normalizedPosition { get => m_Normalized; set { SetAxis(0, value.x); SetAxis(1, value.y); } }
-        public float horizontalNormalizedPosition { get => m_Normalized.x; set => SetAxis(0, value); }
-        public float verticalNormalizedPosition { get => m_Normalized.y; set => SetAxis(1, value); }
         void SetAxis(int axis, float v)
         {
             if (movementType == MovementType.Clamped) v = Mathf.Clamp01(v);
@@ -66,7 +63,7 @@ namespace UnityEngine.UI
         }
         public void StopMovement() { }
     }
-    public class VertexHelper : IDisposable
+    public class VertexHelper
     {
         public readonly List<Vector3> positions = new List<Vector3>(); public readonly List<Color32> colors = new List<Color32>();
         public readonly List<Vector4> uvs = new List<Vector4>(); public readonly List<int> indices = new List<int>();
@@ -74,6 +71,5 @@ namespace UnityEngine.UI
         public void Clear() { positions.Clear(); colors.Clear(); uvs.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) { positions.Add(position); colors.Add(color); uvs.Add(uv0); }
         public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
-        public void Dispose() => Clear();
     }
 }
