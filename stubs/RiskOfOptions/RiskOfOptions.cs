@@ -13,7 +13,6 @@ namespace RiskOfOptions
         public static void AddOption(BaseOption option, string modGuid, string modName)
         {
             if (option == null) throw new ArgumentNullException(nameof(option));
-            option.ModGuid = modGuid; option.ModName = modName;
             if (!byMod.TryGetValue(modGuid, out var list)) byMod[modGuid] = list = new List<BaseOption>();
             list.Add(option);
         }
@@ -34,8 +33,6 @@ namespace RiskOfOptions.Options
     {
         protected BaseOption(ConfigEntryBase entry) { Entry = entry ?? throw new ArgumentNullException(nameof(entry)); }
         public ConfigEntryBase Entry { get; }
-        public string ModGuid { get; internal set; }
-        public string ModName { get; internal set; }
     }
 
     public class CheckBoxOption : BaseOption

@@ -1,20 +1,17 @@
 // Stand-in for the Unity engine: textures, sprites, ImageConversion (PNG header), materials and shaders.
-using System;
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
     public class Texture : Object { public int width { get; internal set; } public int height { get; internal set; } public FilterMode filterMode; public TextureWrapMode wrapMode; }
     public class Texture2D : Texture
     {
-        public TextureFormat format;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; format = textureFormat; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; }
     }
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             byte[] sig = { 137, 80, 78, 71, 13, 10, 26, 10 };
@@ -27,19 +24,17 @@ namespace UnityEngine
     }
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            => new Sprite { rect = rect, pixelsPerUnit = pixelsPerUnit };
     }
     public class Shader : Object { public static Shader Find(string name) => new Shader { name = name }; }
     public class Material : Object
     {
-        public Shader shader; public Color color = Color.white;
-        public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; name = source.name; }
+        public Color color = Color.white;
+        public Material(Shader shader) { }
+        public Material(Material source) { color = source.color; name = source.name; }
     }
 }

@@ -1,19 +1,17 @@
 // Stand-in for the Unity engine: renderers, colliders, animators, particle systems, Physics (no world), Input, Application, JsonUtility, RectTransformUtility.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cylinder = 2, Cube = 3 }
     public class Renderer : Component
     {
         [SerializeField] bool m_Enabled = true; [SerializeField] Material m_Material;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Material sharedMaterial { get => m_Material; set => m_Material = value; }
-        public Material material { get => m_Material; set => m_Material = value; }
     }
     public class MeshRenderer : Renderer { }
     public class LineRenderer : Renderer
@@ -31,7 +29,7 @@ namespace UnityEngine
     public class BoxCollider : Collider { }
     public class CapsuleCollider : Collider { }
     public class Animator : Behaviour { }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
     public class ParticleSystem : Component
     {
         [SerializeField] bool playing = true;
@@ -40,15 +38,14 @@ namespace UnityEngine
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { playing = false; if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) p.playing = false; }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore = 1 }
     [Serializable] public struct LayerMask
     {
         [SerializeField] int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
     }
-    public struct RaycastHit { public Vector3 point, normal; public float distance; public Collider collider; public Transform transform => collider ? collider.transform : null; }
+    public struct RaycastHit { public Vector3 point; }
     public static class Physics
     {
         public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q) { hit = default; return false; }
@@ -77,7 +74,6 @@ namespace UnityEngine
                 if (!(p.AttributeProvider is System.Reflection.FieldInfo f) || f.IsStatic || f.IsNotSerialized || !f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) t.Properties.Remove(p);
                 else if (!f.IsPublic) { p.Get = f.GetValue; p.Set = f.SetValue; }
         }
-        public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : compact);
         public static T FromJson<T>(string json) => string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json, compact);
     }

@@ -7,7 +7,6 @@ namespace UnityEngine
         static void Write(string level, object m) => Console.Out.WriteLine($"[{level}] {m}");
         public static void Log(object message) => Write("Log", message);
         public static void LogWarning(object message) => Write("Warning", message);
-        public static void LogError(object message) => Write("Error", message);
         public static void LogException(Exception e) => Write("Exception", e);
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine.Events
     [Serializable] public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
         public void Invoke() { foreach (UnityAction d in calls.ToArray()) d(); }
     }
     [Serializable] public class UnityEvent<T0> : UnityEventBase

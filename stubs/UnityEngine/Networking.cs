@@ -20,7 +20,6 @@ namespace UnityEngine.Networking
         static uint next;
         readonly NetworkInstanceId id = new NetworkInstanceId(++next);
         public NetworkInstanceId netId => id;
-        public bool isServer => NetworkServer.active;
         public bool hasAuthority { get; set; } = true;
         public bool isLocalPlayer { get; set; }
     }
@@ -29,7 +28,6 @@ namespace UnityEngine.Networking
     {
         NetworkIdentity Identity => GetComponent<NetworkIdentity>();
         public NetworkInstanceId netId => Identity ? Identity.netId : default;
-        public bool isServer => NetworkServer.active;
         public bool hasAuthority => !Identity || Identity.hasAuthority;
         public bool isLocalPlayer => Identity && Identity.isLocalPlayer;
     }

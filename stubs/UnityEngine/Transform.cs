@@ -9,7 +9,6 @@ namespace UnityEngine
         Transform parentT;
         internal Vector3 pos; Quaternion rot = Quaternion.identity; Vector3 scale = Vector3.one;
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays) => SetParent(p, worldPositionStays, true);
         internal void SetParent(Transform p, bool stays, bool activate)
         {
@@ -64,7 +63,7 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
+        public enum Axis { Horizontal }
         Vector2 aMin = new Vector2(.5f, .5f), aMax = new Vector2(.5f, .5f), piv = new Vector2(.5f, .5f), size = new Vector2(100, 100), anchored;
         public Vector2 anchorMin { get => aMin; set => aMin = value; }
         public Vector2 anchorMax { get => aMax; set => aMax = value; }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RoR2.ContentManagement;
-using RoR2.Skills;
 using UnityEngine;
 
 namespace RoR2
@@ -51,7 +50,7 @@ namespace RoR2
     public static class EffectCatalog
     {
         static EffectDef[] defs = Array.Empty<EffectDef>();
-        internal static void Set(EffectDef[] all) { defs = all; for (int i = 0; i < all.Length; i++) all[i].index = (EffectIndex)i; }
+        internal static void Set(EffectDef[] all) => defs = all;
         public static EffectDef GetEffectDef(EffectIndex index) => index >= 0 && (int)index < defs.Length ? defs[(int)index] : null;
         public static EffectIndex FindEffectIndex(string name) => (EffectIndex)Array.FindIndex(defs, d => d.prefabName == name);
     }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    [Flags] public enum ConVarFlags { None = 0, ExecuteOnServer = 1, SenderMustBeServer = 2, Cheat = 4, Engine = 8, Archive = 16 }
+    [Flags] public enum ConVarFlags { None = 0 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public class ConCommandAttribute : Attribute

@@ -12,8 +12,6 @@ namespace HG
     {
         readonly T[] items;
         public ReadOnlyArray(T[] items) => this.items = items ?? Array.Empty<T>();
-        public int Length => items?.Length ?? 0;
-        public T this[int i] => items[i];
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(items ?? Array.Empty<T>())).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -31,8 +29,7 @@ namespace RoR2.ContentManagement
 
     public class LoadStaticContentAsyncArgs
     {
-        public float progress { get; private set; }
-        public void ReportProgress(float value) => progress = Mathf.Clamp01(value);
+        public void ReportProgress(float value) { }
     }
     public class FinalizeAsyncArgs : LoadStaticContentAsyncArgs { }
     public class GetContentPackAsyncArgs : LoadStaticContentAsyncArgs
@@ -80,7 +77,6 @@ namespace RoR2.ContentManagement
         public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
         public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
         public NamedAssetCollection<SkillDef> skillDefs = new NamedAssetCollection<SkillDef>();
-        public NamedAssetCollection<SkillFamily> skillFamilies = new NamedAssetCollection<SkillFamily>();
         public NamedAssetCollection<SceneDef> sceneDefs = new NamedAssetCollection<SceneDef>();
         public NamedAssetCollection<GameEndingDef> gameEndingDefs = new NamedAssetCollection<GameEndingDef>();
         IEnumerable<IAssetCollection> collections => typeof(ContentPack).GetFields().Select(f => (IAssetCollection)f.GetValue(this));
@@ -106,7 +102,6 @@ namespace RoR2.ContentManagement
         public ReadOnlyNamedAssetCollection<EffectDef> effectDefs => new(src?.effectDefs);
         public ReadOnlyNamedAssetCollection<SurvivorDef> survivorDefs => new(src?.survivorDefs);
         public ReadOnlyNamedAssetCollection<SkillDef> skillDefs => new(src?.skillDefs);
-        public ReadOnlyNamedAssetCollection<SkillFamily> skillFamilies => new(src?.skillFamilies);
         public ReadOnlyNamedAssetCollection<SceneDef> sceneDefs => new(src?.sceneDefs);
         public ReadOnlyNamedAssetCollection<GameEndingDef> gameEndingDefs => new(src?.gameEndingDefs);
     }

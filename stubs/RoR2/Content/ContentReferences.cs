@@ -1,5 +1,4 @@
 // Stand-in for the game's static content references (RoR2Content, DLC1Content..DLC4Content), filled from the loaded catalogs by name.
-using System;
 using System.Reflection;
 
 namespace RoR2

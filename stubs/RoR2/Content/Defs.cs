@@ -7,12 +7,12 @@ using UnityEngine;
 namespace RoR2
 {
     public enum ItemIndex { None = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss, AssignedAtRuntime }
-    public enum ItemTag { Any, Damage, Healing, Utility, OnKillEffect, EquipmentRelated, SprintRelated, AIBlacklist, BrotherBlacklist, CannotCopy, WorldUnique }
+    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier }
+    public enum ItemTag { Utility = 3, OnKillEffect = 4 }
     public enum BuffIndex { None = -1 }
     public enum EffectIndex { Invalid = -1 }
     public enum GameEndingIndex { Invalid = -1 }
-    public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission }
+    public enum SceneType { Invalid = -1, Stage = 1, Cutscene = 2 }
     public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard, Eclipse1, Eclipse2, Eclipse3, Eclipse4, Eclipse5, Eclipse6, Eclipse7, Eclipse8, Count }
 
     public class ItemTierDef : ScriptableObject
@@ -35,14 +35,11 @@ namespace RoR2
     public class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex { get; set; } = BuffIndex.None;
-        public Color buffColor = Color.white;
         public bool canStack;
-        public Sprite iconSprite;
     }
 
     public class EffectDef
     {
-        public EffectIndex index = EffectIndex.Invalid;
         public GameObject prefab;
         public string prefabName;
         public EffectDef(GameObject prefab) { this.prefab = prefab; prefabName = prefab ? prefab.name : null; }

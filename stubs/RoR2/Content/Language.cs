@@ -10,7 +10,6 @@ namespace RoR2
         readonly Dictionary<string, string> strings = new Dictionary<string, string>(StringComparer.Ordinal);
         public static Language currentLanguage { get; } = new Language();
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
-        public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
         public static bool IsTokenInvalid(string token) => string.IsNullOrEmpty(token) || GetString(token) == token;
         public string GetLocalizedStringByToken(string token) => global::On.RoR2.Language.GetLocalizedStringByTokenChain((self, t) => self.GetLocalizedStringByTokenPlain(t))(this, token);
         string GetLocalizedStringByTokenPlain(string token) => token != null && strings.TryGetValue(token, out var s) ? s : token;

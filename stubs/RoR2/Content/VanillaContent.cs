@@ -97,11 +97,8 @@ namespace RoR2
                 var family = Asset<SkillFamily>(bodyName + SlotNames[i] + "Family", f => { });
                 family.variants = slots[i].Split(',').Select(v => new SkillFamily.Variant { skillDef = Skill(bodyName, key, v, i) }).ToArray();
                 var skill = prefab.AddComponent<GenericSkill>(); skill.skillName = SlotNames[i];
-                var property = typeof(GenericSkill).GetProperty("skillFamily");
-                if (property != null && property.CanWrite) property.SetValue(skill, family);
-                else typeof(GenericSkill).GetField("_skillFamily", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)?.SetValue(skill, family);
+                skill.skillFamily = family;
                 if (i == 0) locator.primary = skill; else if (i == 1) locator.secondary = skill; else if (i == 2) locator.utility = skill; else locator.special = skill;
-                pack.skillFamilies.Add(new[] { family });
             }
             pack.bodyPrefabs.Add(new[] { prefab });
             if (survivor) pack.survivorDefs.Add(new[] { Asset<SurvivorDef>(name, d => { d.cachedName = name; d.bodyPrefab = prefab; d.displayNameToken = Text(key + "_NAME", parts[1]); d.descriptionToken = Text(key + "_DESCRIPTION", parts[1] + " description."); d.desiredSortPosition = pack.survivorDefs.Count; }) });

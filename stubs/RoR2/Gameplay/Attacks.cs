@@ -49,7 +49,7 @@ namespace RoR2
 
     public class BullseyeSearch
     {
-        public enum SortMode { None, Distance }
+        public enum SortMode { Distance = 1 }
         public Vector3 searchOrigin, searchDirection;
         public float minDistanceFilter, maxDistanceFilter = float.PositiveInfinity, maxAngleFilter = 180;
         public TeamMask teamMaskFilter;

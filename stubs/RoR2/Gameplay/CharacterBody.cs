@@ -13,7 +13,7 @@ namespace RoR2
 
     public class CharacterBody : NetworkBehaviour
     {
-        [Flags] public enum BodyFlags { None = 0, Drone = 1 }
+        [Flags] public enum BodyFlags { Drone = 1 }
         [Serializable] public class TimedBuff { public BuffIndex buffIndex; public float timer; }
         [Serializable] public struct HandlingConfig { public BodyHandlingOption option; public bool value; }
         static readonly List<CharacterBody> instancesList = new List<CharacterBody>();
@@ -109,7 +109,6 @@ namespace RoR2
             var def = BuffCatalog.GetBuffDef(index);
             buffs[index] = def && !def.canStack ? 1 : GetBuffCount(index) + 1; MarkAllStatsDirty();
         }
-        public void RemoveBuff(BuffDef def) { if (def) RemoveBuff(def.buffIndex); }
         public void RemoveBuff(BuffIndex index) { if (GetBuffCount(index) > 0) { buffs[index]--; MarkAllStatsDirty(); } }
         // A buff that cannot stack keeps one timer, extended to the longer duration.
         public void AddTimedBuff(BuffDef def, float duration)

@@ -11,9 +11,8 @@ namespace RoR2
 
     [Serializable] public struct DamageTypeCombo
     {
-        public DamageType damageType;
         public DamageSource damageSource;
-        public DamageTypeCombo(DamageType damageType, DamageSource damageSource) { this.damageType = damageType; this.damageSource = damageSource; }
+        public DamageTypeCombo(DamageType damageType, DamageSource damageSource) { this.damageSource = damageSource; }
         public bool IsDamageSourceSkillBased => (damageSource & (DamageSource.Primary | DamageSource.Secondary | DamageSource.Utility | DamageSource.Special)) != 0;
         public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType, DamageSource.NoneSpecified);
     }

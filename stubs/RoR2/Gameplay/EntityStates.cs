@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill }
+    public enum InterruptPriority { Skill = 1 }
 
     [Serializable] public struct SerializableEntityStateType
     {

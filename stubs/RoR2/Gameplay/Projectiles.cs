@@ -1,5 +1,5 @@
-// Stand-in for the game: projectiles (ProjectileManager fires a projectile by instantiating its prefab with the owner,
-// team and damage given; ProjectileController, ProjectileDamage) and orbs (OrbManager: an orb deals its damage on arrival).
+// Stand-in for the game: projectiles (ProjectileManager fires a projectile by instantiating its prefab with the owner's
+// team and the damage given; ProjectileController, ProjectileDamage) and orbs (OrbManager: an orb deals its damage on arrival).
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -12,13 +12,11 @@ namespace RoR2.Projectile
         public Vector3 position;
         public Quaternion rotation;
         public float damage;
-        public bool crit;
         public DamageTypeCombo? damageTypeOverride;
     }
 
     public class ProjectileController : MonoBehaviour
     {
-        public GameObject owner;
         public TeamFilter teamFilter { get; private set; }
         void Awake() => teamFilter = GetComponent<TeamFilter>() ?? gameObject.AddComponent<TeamFilter>();
         void OnEnable() => InstanceTracker.Add(this);
@@ -28,7 +26,6 @@ namespace RoR2.Projectile
     public class ProjectileDamage : MonoBehaviour
     {
         public float damage;
-        public bool crit;
         public DamageTypeCombo damageType;
     }
 
@@ -45,9 +42,9 @@ namespace RoR2.Projectile
             projectile.SetActive(true);
             var controller = projectile.GetComponent<ProjectileController>();
             var ownerBody = info.owner ? info.owner.GetComponent<CharacterBody>() : null;
-            if (controller) { controller.owner = info.owner; controller.teamFilter.teamIndex = ownerBody ? ownerBody.teamComponent.teamIndex : TeamIndex.None; }
+            if (controller) { controller.teamFilter.teamIndex = ownerBody ? ownerBody.teamComponent.teamIndex : TeamIndex.None; }
             var damage = projectile.GetComponent<ProjectileDamage>();
-            if (damage) { damage.damage = info.damage; damage.crit = info.crit; if (info.damageTypeOverride is DamageTypeCombo type) damage.damageType = type; }
+            if (damage) { damage.damage = info.damage; if (info.damageTypeOverride is DamageTypeCombo type) damage.damageType = type; }
             NetworkServer.Spawn(projectile);
         }
     }

@@ -12,7 +12,7 @@ namespace RoR2
 
     public class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Upgrade }
+        public enum SkillOverridePriority { Upgrade = 1 }
         struct Override { public object source; public SkillDef skillDef; public SkillOverridePriority priority; }
         public string skillName;
         public bool hideInLoadoutSelect;

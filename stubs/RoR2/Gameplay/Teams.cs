@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Lunar, Void, Count }
+    public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Count }
 
     public struct TeamMask
     {

@@ -80,7 +80,7 @@ namespace RoR2
             if (Stage.instance) Destroy(Stage.instance.gameObject);
             var scene = new GameObject(nextScene.cachedName);
             scene.AddComponent<SceneInfo>().sceneDef = nextScene;
-            scene.AddComponent<Stage>().sceneDef = nextScene;
+            scene.AddComponent<Stage>();
         }
 
         // Server: the run is lost or won; every client gets the report.
@@ -119,10 +119,8 @@ namespace RoR2
 
         public class PlayerInfo
         {
-            public string name, userProfileFileName;
-            public NetworkUser networkUser;
+            public string userProfileFileName;
             public LocalUser localUser;
-            public CharacterMaster master;
             public BodyIndex bodyIndex = BodyIndex.None, originalBodyIndex = BodyIndex.None;
             public int localPlayerIndex = -1;
         }
@@ -139,7 +137,7 @@ namespace RoR2
                 GameObject body = master && master.bodyPrefab ? master.bodyPrefab : survivor ? survivor.bodyPrefab : null;
                 return new PlayerInfo
                 {
-                    name = u.userName, networkUser = u, localUser = u.localUser, master = master,
+                    localUser = u.localUser,
                     userProfileFileName = u.localUser?.userProfile?.fileName,
                     localPlayerIndex = u.localUser == null ? -1 : LocalUserManager.readOnlyLocalUsersList.IndexOf(u.localUser),
                     bodyIndex = body ? BodyCatalog.FindBodyIndex(body.name) : BodyIndex.None,

@@ -12,7 +12,6 @@ namespace RoR2
     {
         public static Stage instance { get; private set; }
         public static event Action<Stage> onStageStartGlobal;
-        public SceneDef sceneDef;
         void OnEnable() => instance = this;
         void OnDisable() { if (instance == this) instance = null; }
         // Server: every player's master gets a fresh body for the new stage.
@@ -66,18 +65,16 @@ namespace RoR2
     {
         static readonly List<string> log = new List<string>();
         public static readonly ReadOnlyCollection<string> readOnlyLog = log.AsReadOnly();
-        public static event Action onChatChanged;
-        public static void AddMessage(string message) { log.Add(message); onChatChanged?.Invoke(); }
+        public static void AddMessage(string message) => log.Add(message);
         public static void AddMessage(ChatMessageBase message) => AddMessage(message.ConstructChatString());
         // Server: the message goes to every client, the host's own chat included.
         public static void SendBroadcastChat(ChatMessageBase message) { if (NetworkServer.active) AddMessage(message); }
-        public static void Clear() { log.Clear(); onChatChanged?.Invoke(); }
+        public static void Clear() => log.Clear();
 
         public class SimpleChatMessage : ChatMessageBase
         {
             public string baseToken;
-            public string[] paramTokens;
-            public override string ConstructChatString() => paramTokens == null || paramTokens.Length == 0 ? Language.GetString(baseToken) : Language.GetStringFormatted(baseToken, paramTokens.Cast<object>().ToArray());
+            public override string ConstructChatString() => Language.GetString(baseToken);
         }
 
         // A player's typed line, shown after the sender's name.

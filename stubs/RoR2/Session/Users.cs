@@ -1,5 +1,4 @@
 // Stand-in for the game: network users, local users and their profiles and loadouts, the camera rig, and Rewired's input player.
-using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -4,28 +4,21 @@ using System.Collections.Generic;
 using RoR2.Skills;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace RoR2.UI
 {
     public class ItemIcon : MonoBehaviour
     {
         public struct SetItemIndexArgs { public ItemIndex newItemIndex; public int newItemCount; }
-        public Image image;
-        public TextMeshProUGUI stackText;
         public TooltipProvider tooltipProvider;
         public ItemIndex itemIndex = ItemIndex.None;
-        public int itemCount;
         void Awake() { if (!tooltipProvider) tooltipProvider = GetComponent<TooltipProvider>(); if (!tooltipProvider) tooltipProvider = gameObject.AddComponent<TooltipProvider>(); }
         public void SetItemIndex(ItemIndex newItemIndex, int newItemCount) => SetItemIndex(new SetItemIndexArgs { newItemIndex = newItemIndex, newItemCount = newItemCount });
         public void SetItemIndex(SetItemIndexArgs args) => global::On.RoR2.UI.ItemIcon.SetItemIndex_SetItemIndexArgsChain((self, a) => self.SetItemIndexPlain(a))(this, args);
         void SetItemIndexPlain(SetItemIndexArgs args)
         {
             itemIndex = args.newItemIndex;
-            itemCount = args.newItemCount;
             ItemDef def = ItemCatalog.GetItemDef(itemIndex);
-            if (image) image.sprite = def ? def.pickupIconSprite : null;
-            if (stackText) { stackText.enabled = itemCount > 1; stackText.text = itemCount > 1 ? "x" + itemCount : ""; }
             if (!tooltipProvider) return;
             tooltipProvider.titleToken = def ? def.nameToken : "";
             tooltipProvider.bodyToken = def ? def.descriptionToken : "";
@@ -38,14 +31,10 @@ namespace RoR2.UI
     {
         public GenericSkill targetSkill;
         public TooltipProvider tooltipProvider;
-        public Image iconImage;
-        public TextMeshProUGUI stockText;
         void LateUpdate() => global::On.RoR2.UI.SkillIcon.LateUpdateChain(self => self.LateUpdatePlain())(this);
         void LateUpdatePlain()
         {
             SkillDef def = targetSkill ? targetSkill.skillDef : null;
-            if (iconImage) iconImage.sprite = def ? def.icon : null;
-            if (stockText) { stockText.enabled = targetSkill && targetSkill.maxStock > 1; stockText.text = targetSkill ? targetSkill.stock.ToString() : ""; }
             if (tooltipProvider) { tooltipProvider.titleToken = def ? def.skillNameToken : ""; tooltipProvider.bodyToken = def ? def.skillDescriptionToken : ""; }
         }
     }
@@ -54,17 +43,8 @@ namespace RoR2.UI
     {
         public BuffDef buffDef;
         public int buffCount;
-        public Image iconImage;
-        public TextMeshProUGUI stackCount;
         public void UpdateIcon() => global::On.RoR2.UI.BuffIcon.UpdateIconChain(self => self.UpdateIconPlain())(this);
-        void UpdateIconPlain()
-        {
-            if (iconImage) { iconImage.sprite = buffDef ? buffDef.iconSprite : null; iconImage.color = buffDef ? buffDef.buffColor : Color.white; }
-            if (!stackCount) return;
-            bool stacks = buffDef && buffDef.canStack && buffCount > 1;
-            stackCount.enabled = stacks;
-            stackCount.text = stacks ? "x" + buffCount : "";
-        }
+        void UpdateIconPlain() { }
     }
 
     // The HUD's buff row: one icon per buff the source body holds, refreshed when its buff or count changes.

@@ -1,6 +1,5 @@
 // Stand-in for the game's pickup picker (Command essence, scrapper): the options and the panel's button grid.
 using System;
-using RoR2.UI;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -10,7 +10,7 @@ namespace RoR2.UI
 {
     public class MPEventSystem : EventSystem
     {
-        public enum InputSource { MouseAndKeyboard, Gamepad }
+        public enum InputSource { MouseAndKeyboard }
         public LocalUser localUser;
         public InputSource currentInputSource;
     }

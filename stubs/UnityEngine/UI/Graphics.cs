@@ -20,7 +20,7 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         [SerializeField] Sprite m_Sprite;
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple }
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Type type; public bool preserveAspect; public float pixelsPerUnitMultiplier = 1;
     }
@@ -29,10 +29,10 @@ namespace UnityEngine.UI
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor; public float colorMultiplier, fadeDuration;
         public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = new Color(.96f, .96f, .96f), pressedColor = new Color(.78f, .78f, .78f), selectedColor = new Color(.96f, .96f, .96f), disabledColor = new Color(.78f, .78f, .78f, .5f), colorMultiplier = 1, fadeDuration = .1f };
     }
-    [Serializable] public struct SpriteState { public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite; }
+    [Serializable] public struct SpriteState { }
     public class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { ColorTint = 1 }
         [SerializeField] Transition m_Transition = Transition.ColorTint; [SerializeField] SpriteState m_SpriteState;
         public Transition transition { get => m_Transition; set => m_Transition = value; }
         public SpriteState spriteState { get => m_SpriteState; set => m_SpriteState = value; }

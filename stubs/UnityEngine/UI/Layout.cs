@@ -3,7 +3,7 @@ using System;
 using UnityEngine.EventSystems;
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft }
     [Serializable] public class RectOffset
     {
         public int left, right, top, bottom;
@@ -14,7 +14,7 @@ namespace UnityEngine
 }
 namespace UnityEngine.UI
 {
-    public interface ILayoutElement { float minWidth { get; } float preferredWidth { get; } float flexibleWidth { get; } float minHeight { get; } float preferredHeight { get; } float flexibleHeight { get; } int layoutPriority { get; } }
+    public interface ILayoutElement { float minHeight { get; } int layoutPriority { get; } }
     public interface ILayoutIgnorer { bool ignoreLayout { get; } }
     public abstract class LayoutGroup : UIBehaviour
     {
@@ -26,20 +26,20 @@ namespace UnityEngine.UI
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         public float spacing;
-        public bool childForceExpandWidth = true, childForceExpandHeight = true, childControlWidth = true, childControlHeight = true, reverseArrangement;
+        public bool childForceExpandWidth = true, childForceExpandHeight = true, childControlWidth = true, childControlHeight = true;
     }
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Axis { Horizontal, Vertical }
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Axis { Horizontal }
+        public enum Constraint { FixedColumnCount = 1, FixedRowCount = 2 }
         public Axis startAxis; public Constraint constraint;
         public Vector2 cellSize = new Vector2(100, 100), spacing; public int constraintCount = 2;
     }
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize = 2 }
         public FitMode horizontalFit, verticalFit;
     }
     public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer

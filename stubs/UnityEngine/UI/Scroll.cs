@@ -9,32 +9,30 @@ namespace UnityEngine
     {
         public bool overrideSorting; public int sortingOrder;
     }
-    public sealed class CanvasGroup : Behaviour { public float alpha = 1; public bool interactable = true, blocksRaycasts = true; }
+    public sealed class CanvasGroup : Behaviour { public float alpha = 1; }
 }
 namespace UnityEngine.UI
 {
     [Serializable] public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { Automatic = 3, Explicit = 4 }
         public Mode mode; public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
     }
     public class RectMask2D : UIBehaviour { }
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { LeftToRight, BottomToTop = 2 }
         [Serializable] public class ScrollEvent : UnityEvent<float> { }
-        [SerializeField] float m_Value, m_Size = 0.2f;
+        [SerializeField] float m_Value;
         public RectTransform handleRect; public Direction direction;
         public ScrollEvent onValueChanged = new ScrollEvent();
-        public float value { get => m_Value; set => Set(value, true); }
-        public float size { get => m_Size; set => m_Size = Mathf.Clamp01(value); }
         public void SetValueWithoutNotify(float v) => Set(v, false);
         void Set(float v, bool notify) { v = Mathf.Clamp01(v); if (m_Value == v) return; m_Value = v; if (notify) onValueChanged.Invoke(v); }
     }
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum MovementType { Elastic = 1, Clamped = 2 }
+        public enum ScrollbarVisibility { AutoHide = 1 }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
         public RectTransform content, viewport;
         public bool horizontal = true, vertical = true;
@@ -67,7 +65,7 @@ namespace UnityEngine.UI
     {
         public readonly List<Vector3> positions = new List<Vector3>(); public readonly List<Color32> colors = new List<Color32>();
         public readonly List<Vector4> uvs = new List<Vector4>(); public readonly List<int> indices = new List<int>();
-        public int currentVertCount => positions.Count; public int currentIndexCount => indices.Count;
+        public int currentVertCount => positions.Count;
         public void Clear() { positions.Clear(); colors.Clear(); uvs.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) { positions.Add(position); colors.Add(color); uvs.Add(uv0); }
         public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
