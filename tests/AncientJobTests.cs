@@ -20,18 +20,6 @@ namespace QualityOfRoR2.Tests
     {
         private const string Refusal = "These developer commands are private to the owner's Steam account while hosting.";
 
-        private static NetworkUser HostPlayer()
-        {
-            NetworkManagerSystem.StartHost();
-            return NetworkManagerSystem.AddPlayer(LocalUserManager.AddUser(new UserProfile { fileName = "host", name = "Host" }), 76561190000000001UL);
-        }
-
-        private static void BeginRun()
-        {
-            NetworkSession.instance.BeginRun(GameModeCatalog.GetGameModePrefabComponent(GameModeCatalog.FindGameModeIndex("ClassicRun")), new RuleBook(), 7UL);
-            Host.Step(3);
-        }
-
         private static CharacterBody Player(string body, Vector3 at = default, GameObject prefab = null)
         {
             var master = new GameObject("M").AddComponent<CharacterMaster>();
@@ -91,9 +79,9 @@ namespace QualityOfRoR2.Tests
         public void DeveloperCommandsRefuseEveryUserThroughConsoleAndChat()
         {
             Game.Start();
-            NetworkUser host = HostPlayer();
+            NetworkUser host = Game.Hosting("host");
             NetworkUser guest = NetworkManagerSystem.AddPlayer("Guest", 76561190000000002UL);
-            BeginRun();
+            Game.BeginRun();
             Run run = Run.instance;
             foreach (string line in new[] { "belnelin help", "belnelin gold 100", "belnelin_gold 100", "belnelin_blueportal", "belnelin_stage bazaar", "belnelin_restart" })
             {
@@ -122,7 +110,7 @@ namespace QualityOfRoR2.Tests
         public void CommandModulesAnswerActAndRefuseBehindTheCheck()
         {
             Game.Start();
-            NetworkUser host = HostPlayer();
+            NetworkUser host = Game.Hosting("host");
             NetworkUser bob = NetworkManagerSystem.AddPlayer("Bob", 76561190000000002UL);
             NetworkUser bob2 = NetworkManagerSystem.AddPlayer("bob", 76561190000000003UL);
             const string noRun = "Start an active run first.";
@@ -135,7 +123,7 @@ namespace QualityOfRoR2.Tests
             Assert.Equal("bazaar, blackbeach", Exec(new StageListCommands(), host, "B"));
             Assert.Equal("No matching stages.", Exec(new StageListCommands(), host, "zzz"));
 
-            BeginRun();
+            Game.BeginRun();
             Assert.Equal("Added up to 100 gold each to Host.", Exec(new GoldCommands(), host, "100"));
             Assert.Equal("Added up to 5 gold each to Host, Bob, bob.", Exec(new GoldCommands(), host, "5", "all"));
             Assert.Equal("Player name is ambiguous. Use #id from belnelin players.", Exec(new GoldCommands(), host, "5", "BOB"));

@@ -25,20 +25,6 @@ namespace QualityOfRoR2.Tests
         // A mod's game mode with its own post-run handler, which the plug-in has no adapter for.
         private sealed class CustomRun : Run { protected override void HandlePostRunDestination() { } }
 
-        private static NetworkUser Hosting(string profile = null)
-        {
-            NetworkManagerSystem.StartHost();
-            var user = LocalUserManager.AddUser(new UserProfile { fileName = profile ?? Guid.NewGuid().ToString("N"), name = "Host" });
-            return NetworkManagerSystem.AddPlayer(user, 76561190000000001UL);
-        }
-
-        private static Run BeginRun(RuleBook rules = null, ulong seed = 7UL)
-        {
-            NetworkSession.instance.BeginRun(GameModeCatalog.GetGameModePrefabComponent(GameModeCatalog.FindGameModeIndex("ClassicRun")), rules ?? new RuleBook(), seed);
-            Host.Step(3);
-            return Run.instance;
-        }
-
         private static Run NextRun(Run old)
         {
             for (int i = 0; i < 120 && (!Run.instance || Run.instance == old); i++)
@@ -123,8 +109,8 @@ namespace QualityOfRoR2.Tests
                 options.Select(o => o is IntSliderOption i ? $"{o.Entry.Definition.Key} {i.Config.min}-{i.Config.max}" : o is SliderOption f ? $"{o.Entry.Definition.Key} {f.Config.min}-{f.Config.max}" : null)
                     .Where(r => r != null).OrderBy(r => r, StringComparer.Ordinal));
 
-            NetworkUser user = Hosting();
-            BeginRun();
+            NetworkUser user = Game.Hosting();
+            Game.BeginRun();
             PauseScreenController menu = PauseMenu();
             GameObject chest = OpenChest();
             Host.Step(60);
@@ -172,8 +158,8 @@ namespace QualityOfRoR2.Tests
         public void AutoSprintSprintsWhileMovingAndWalksOnSprintOrBlockingSkill()
         {
             Game.Start();
-            NetworkUser user = Hosting();
-            BeginRun();
+            NetworkUser user = Game.Hosting();
+            Game.BeginRun();
             InputBankTest inputs = user.master.GetBody().inputBank;
             inputs.moveVector = Vector3.forward;
             Host.Step();
@@ -210,10 +196,10 @@ namespace QualityOfRoR2.Tests
         public void QuickRestartBeginsANewRunWithTheSameRulesAndKeepsTheSession()
         {
             QualityPlugin plugin = Game.Start();
-            NetworkUser user = Hosting();
+            NetworkUser user = Game.Hosting();
             var rules = new RuleBook();
             rules.ApplyChoice(RuleCatalog.FindChoiceDef("Difficulty.Hard"));
-            Run first = BeginRun(rules, 11UL);
+            Run first = Game.BeginRun(rules, 11UL);
             NetworkSession session = NetworkSession.instance;
             var report = new GameObject("GameEndReport", typeof(RectTransform)).AddComponent<GameEndReportPanelController>();
             report.continueButton = Button("Continue", report.transform);
@@ -241,9 +227,9 @@ namespace QualityOfRoR2.Tests
         public void WoodsShrineRevivesDeadConnectedTeammate()
         {
             Game.Start();
-            NetworkUser host = Hosting();
+            NetworkUser host = Game.Hosting();
             NetworkUser mate = NetworkManagerSystem.AddPlayer("Mate", 76561190000000002UL);
-            BeginRun();
+            Game.BeginRun();
             CharacterBody activator = host.master.GetBody(), dead = mate.master.GetBody();
             Kill(dead);
             UseShrine(activator);
@@ -261,7 +247,7 @@ namespace QualityOfRoR2.Tests
         {
             Game.Start();
             string profile = Guid.NewGuid().ToString("N");
-            NetworkUser user = Hosting(profile);
+            NetworkUser user = Game.Hosting(profile);
             Host.Step();
             PreGameRuleVoteController votes = PreGameRuleVoteController.FindForUser(user);
             RuleChoiceDef hard = RuleCatalog.FindChoiceDef("Difficulty.Hard"), command = RuleCatalog.FindChoiceDef("Artifacts.Command.On");
@@ -279,7 +265,7 @@ namespace QualityOfRoR2.Tests
 
             var rules = new RuleBook();
             rules.ApplyChoice(RuleCatalog.FindChoiceDef("Difficulty.Easy"));
-            BeginRun(rules);
+            Game.BeginRun(rules);
             Assert.Equal("Difficulty.Easy", Saved(profile, "Difficulty"));
         }
 
@@ -287,7 +273,7 @@ namespace QualityOfRoR2.Tests
         public void RestartIsRefusedUntilItCanRunAndThenRunsOnce()
         {
             QualityPlugin plugin = Game.Start();
-            NetworkUser user = Hosting();
+            NetworkUser user = Game.Hosting();
             Assert.Equal("Start a run first.", plugin.RequestRestart());
             Assert.Empty(RestartButtons(PauseMenu()));
             var custom = new GameObject("CustomRun").AddComponent<CustomRun>();
@@ -295,7 +281,7 @@ namespace QualityOfRoR2.Tests
             Assert.Equal("This custom game mode needs a restart adapter. Your run was left unchanged.", plugin.RequestRestart());
             UnityEngine.Object.DestroyImmediate(custom.gameObject);
 
-            Run run = BeginRun();
+            Run run = Game.BeginRun();
             Assert.Equal("These developer commands are private to the owner's Steam account while hosting.", global::RoR2.Console.Run("belnelin restart", user));
             Assert.Equal("Usage: belnelin restart", new RestartCommands().Execute(new CommandContext { Plugin = plugin, Caller = user }, new[] { "now" }));
             Game.Setting<bool>("Restart", "Enabled").Value = false;
@@ -325,11 +311,11 @@ namespace QualityOfRoR2.Tests
         public void WoodsReviveSkipsLivingDisconnectedAndRivalPlayersAndEndedRuns()
         {
             Game.Start();
-            NetworkUser host = Hosting();
+            NetworkUser host = Game.Hosting();
             NetworkUser mate = NetworkManagerSystem.AddPlayer("Mate", 76561190000000002UL);
             NetworkUser gone = NetworkManagerSystem.AddPlayer("Gone", 76561190000000003UL);
             NetworkUser rival = NetworkManagerSystem.AddPlayer("Rival", 76561190000000004UL);
-            Run run = BeginRun();
+            Run run = Game.BeginRun();
             CharacterBody activator = host.master.GetBody(), living = mate.master.GetBody();
             CharacterMaster goneMaster = gone.master, rivalMaster = rival.master;
             CharacterBody goneBody = goneMaster.GetBody(), rivalBody = rivalMaster.GetBody();
@@ -363,7 +349,7 @@ namespace QualityOfRoR2.Tests
                 "{\"version\":2,\"modes\":[{\"mode\":\"ClassicRun\",\"choices\":[{\"rule\":\"Difficulty\",\"choice\":\"Difficulty.Eclipse1\"},{\"rule\":\"Artifacts.Command\",\"choice\":\"Artifacts.Command.On\"}]}]}");
             RuleChoiceDef eclipse = RuleCatalog.FindChoiceDef("Difficulty.Eclipse1"), command = RuleCatalog.FindChoiceDef("Artifacts.Command.On");
             RuleChoiceDef hard = RuleCatalog.FindChoiceDef("Difficulty.Hard"), eclipse2 = RuleCatalog.FindChoiceDef("Difficulty.Eclipse2");
-            NetworkUser user = Hosting(profile);
+            NetworkUser user = Game.Hosting(profile);
             Host.Step(3);
             PreGameRuleVoteController votes = PreGameRuleVoteController.FindForUser(user);
             Assert.Equal((-1, command.localIndex), (Vote(votes, eclipse), Vote(votes, command)));
@@ -386,8 +372,8 @@ namespace QualityOfRoR2.Tests
         public void AutoSprintRespectsSkillStatesFlyingControlsAndFocus()
         {
             Game.Start();
-            NetworkUser user = Hosting();
-            BeginRun();
+            NetworkUser user = Game.Hosting();
+            Game.BeginRun();
             CharacterBody body = user.master.GetBody();
             InputBankTest inputs = body.inputBank;
             inputs.moveVector = Vector3.forward;

@@ -6,6 +6,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using RoR2;
 using RoR2.ContentManagement;
+using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
@@ -46,6 +47,22 @@ namespace QualityOfRoR2.Tests
                 pair.Key.GetType().GetProperty("Value").SetValue(pair.Key, pair.Value);
             Host.Exceptions.Clear();
             return plugin;
+        }
+
+        /// <summary>Hosts a lobby with one local player, who does not carry the owner's id.</summary>
+        internal static NetworkUser Hosting(string profile = null)
+        {
+            NetworkManagerSystem.StartHost();
+            LocalUser user = LocalUserManager.AddUser(new UserProfile { fileName = profile ?? Guid.NewGuid().ToString("N"), name = "Host" });
+            return NetworkManagerSystem.AddPlayer(user, 76561190000000001UL);
+        }
+
+        internal static Run BeginRun(RuleBook rules = null, ulong seed = 7UL, string mode = "ClassicRun")
+        {
+            NetworkManagerSystem.StartHost();
+            NetworkSession.instance.BeginRun(GameModeCatalog.GetGameModePrefabComponent(GameModeCatalog.FindGameModeIndex(mode)), rules ?? new RuleBook(), seed);
+            Host.Step(3);
+            return Run.instance;
         }
 
         internal static object Value(ConfigEntryBase entry) => entry.GetType().GetProperty("Value").GetValue(entry);

@@ -33,19 +33,16 @@ namespace QualityOfRoR2.Tests
 
         private static LocalUser HostPlayer(string profile)
         {
-            NetworkManagerSystem.StartHost();
-            LocalUser user = LocalUserManager.AddUser(new UserProfile { fileName = profile, name = "Host" });
-            NetworkManagerSystem.AddPlayer(user, 76561190000000001UL).SetSurvivorPreferenceClient(SurvivorCatalog.FindSurvivorDef("Commando"));
-            return user;
+            NetworkUser user = Game.Hosting(profile);
+            user.SetSurvivorPreferenceClient(SurvivorCatalog.FindSurvivorDef("Commando"));
+            return user.localUser;
         }
 
         private static void BeginRun(string difficulty = "Difficulty.Normal", string mode = "ClassicRun")
         {
-            NetworkManagerSystem.StartHost();
             var book = new RuleBook();
             book.ApplyChoice(RuleCatalog.FindChoiceDef(difficulty));
-            NetworkSession.instance.BeginRun(GameModeCatalog.GetGameModePrefabComponent(GameModeCatalog.FindGameModeIndex(mode)), book, 7UL);
-            Host.Step(2);
+            Game.BeginRun(book, mode: mode);
         }
 
         // The character select screen: the parts the lobby jobs look up, built from stand-in components.
