@@ -195,6 +195,16 @@ namespace QualityOfRoR2.Tests
         public void AncientUpgradesChangeSkillsAndHitsInPlay()
         {
             Game.Start();
+            NetworkUser host = Game.Hosting();
+            host.SetSurvivorPreferenceClient(SurvivorCatalog.FindSurvivorDef("Huntress"));
+            Game.BeginRun();
+            CharacterBody huntress = host.master.GetBody();
+            huntress.inventory.GiveItem(AncientContent.Scepter, 2);
+            CharacterBody marked = Enemy(new Vector3(0, 0, -30));
+            Hit(huntress, marked, DamageSource.Special);
+            for (int i = 0; i < 20; i++) Host.FixedStep();
+            Assert.Equal(1000f - 100f - 3 * huntress.damage * 1.6f * 1.35f, marked.healthComponent.health, 3);
+
             CharacterBody commando = Player("CommandoBody");
             commando.inventory.GiveItem(AncientContent.Scepter);
             CharacterBody target = Enemy(new Vector3(0, 0, 10));

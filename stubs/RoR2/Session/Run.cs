@@ -73,13 +73,15 @@ namespace RoR2
             playerMasters.Add(master);
         }
 
-        // Server: the current stage ends and the next scene's stage begins (its Start raises Stage.onStageStartGlobal).
+        // Server: the current stage ends and the next scene's stage begins (its Start raises Stage.onStageStartGlobal);
+        // like the game's stage scenes, it holds the OrbManager that carries orbs.
         public void AdvanceStage(SceneDef nextScene)
         {
             if (!NetworkServer.active || !nextScene) return;
             if (Stage.instance) Destroy(Stage.instance.gameObject);
             var scene = new GameObject(nextScene.cachedName);
             scene.AddComponent<SceneInfo>().sceneDef = nextScene;
+            scene.AddComponent<Orbs.OrbManager>();
             scene.AddComponent<Stage>();
         }
 
