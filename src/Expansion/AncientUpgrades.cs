@@ -211,7 +211,7 @@ namespace QualityOfRoR2.Expansion {
     /// <summary>Mask/load/back drawn from vector paths rather than a bundled font character.</summary>
     internal sealed class HeroActionGlyph : UnityEngine.UI.MaskableGraphic {
         internal bool Load;
-        public override void OnPopulateMesh(UnityEngine.UI.VertexHelper mesh) {
+        protected override void OnPopulateMesh(UnityEngine.UI.VertexHelper mesh) {
             mesh.Clear();
             var b = rectTransform.rect;
             Vector2 P(float x, float y) => new Vector2(b.xMin + x * b.width, b.yMin + y * b.height);

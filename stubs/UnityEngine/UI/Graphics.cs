@@ -12,7 +12,7 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         [SerializeField] Material m_Material;
         public virtual Material material { get => m_Material; set => m_Material = value; }
-        public virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
+        protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
         static Material defaultMaterial;
         public static Material defaultGraphicMaterial => defaultMaterial ??= new Material(Shader.Find("UI/Default"));
     }
