@@ -223,8 +223,8 @@ namespace QualityOfRoR2.Expansion
             state.Disable(active.GetComponent<Graphic>());
             state.Disable(content.GetComponent<Graphic>());
             state.Disable(headers.GetComponent<Graphic>());
-            foreach(string n in new[]{"BlurPanel","BorderImage"})
-                state.Disable(left.Find(n)?.GetComponent<Graphic>());
+            foreach(string name in new[]{"BlurPanel","BorderImage"})
+                state.Disable(left.Find(name)?.GetComponent<Graphic>());
         }
 
         private void AddSettings()
@@ -275,7 +275,7 @@ namespace QualityOfRoR2.Expansion
         private void ArrangeTabs(float available)
         {
             float tabLength = HeroMenuLayout.TabLength(navigation.headers.Count, available);
-            Box(tabContent, tabViewport, Vector2.up, Vector2.up, new Vector2(70, HeroMenuLayout.TabStackHeight(navigation.headers.Count, available)), Vector2.zero);
+            Box(tabContent, tabViewport, Vector2.up, Vector2.up, new Vector2(HeroMenuLayout.RailWidth, HeroMenuLayout.TabStackHeight(navigation.headers.Count, available)), Vector2.zero);
             for (int i = 0; i < navigation.headers.Count; ++i)
             {
                 HGHeaderNavigationController.Header header = navigation.headers[i];
@@ -286,7 +286,7 @@ namespace QualityOfRoR2.Expansion
                 // Each tab is rotated 90 degrees below, so tabLength runs vertically and 46 is its
                 // thickness. With tabLength 120, tab 0 is centred at y -68 and tab 1 at -196, with
                 // an 8-unit gap between them.
-                Box(tab, tabContent, new Vector2(.5f, 1), new Vector2(.5f, .5f), new Vector2(tabLength, 46), new Vector2(-2, -8 - tabLength * .5f - i * (tabLength + 8)));
+                Box(tab, tabContent, new Vector2(.5f, 1), new Vector2(.5f, .5f), new Vector2(tabLength, HeroMenuLayout.TabWidth), new Vector2(-2, -8 - tabLength * .5f - i * (tabLength + 8)));
                 tab.localRotation = Quaternion.Euler(0, 0, 90);
                 state.Button(header.headerButton);
                 if (header.headerRoot) Fill((RectTransform)header.headerRoot.transform, content);
@@ -463,8 +463,8 @@ namespace QualityOfRoR2.Expansion
         {
             int count = grid.GetComponentsInChildren<SurvivorIconController>(true).Count(i => i.survivorDef);
             int rows = HeroMenuLayout.HeroRows(count, safe.rect.width);
-            grid.cellSize = new Vector2(80, 70);
-            grid.spacing = new Vector2(6, 6);
+            grid.cellSize = new Vector2(HeroMenuLayout.CellWidth, HeroMenuLayout.CellHeight);
+            grid.spacing = new Vector2(HeroMenuLayout.Gap, HeroMenuLayout.Gap);
             grid.padding = new RectOffset(6, 6, 8, 12);
             grid.startAxis = GridLayoutGroup.Axis.Horizontal;
             grid.constraint = GridLayoutGroup.Constraint.FixedRowCount;
@@ -479,7 +479,7 @@ namespace QualityOfRoR2.Expansion
             heroPanel.anchoredPosition = Vector2.zero;
             Fill((RectTransform)heroViewport.transform, heroPanel, 6, 4, 6, 4);
             // A negative sensitivity reverses the wheel direction that ScrollRect applies.
-            heroViewport.Scroll.scrollSensitivity = -42;
+            heroViewport.Scroll.scrollSensitivity = HeroMenuLayout.HeroWheelSensitivity;
             ((RectTransform)grid.transform).SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, HeroMenuLayout.HeroContentWidth(count, safe.rect.width));
             foreach (Transform child in grid.transform)
                 if (!child.GetComponent<SurvivorIconController>())
@@ -503,15 +503,14 @@ namespace QualityOfRoR2.Expansion
                 if (!oldNavigation.ContainsKey(button)) oldNavigation[button] = button.navigation;
                 Navigation navigation = button.navigation;
                 navigation.mode = Navigation.Mode.Explicit;
-                // Icons fill rows of columnsNow cells, so this is the index of the first icon in
-                // the current row, not a column. With 10 icons in 2 rows, columnsNow is 5 and icon
-                // 7 gets 5, giving a row end of 9.
-                int column = i / columnsNow * columnsNow;
-                int columnEnd = Math.Min(column + columnsNow, icons.Length) - 1;
+                // Icons fill rows of columnsNow cells. With 10 icons in 2 rows, columnsNow is 5 and
+                // icon 7 gets a row start of 5 and a row end of 9.
+                int rowStart = i / columnsNow * columnsNow;
+                int rowEnd = Math.Min(rowStart + columnsNow, icons.Length) - 1;
                 // Left and right wrap within the row. Up from the first row goes to whichever
                 // ready button is showing, and down from the last row stays on the same icon.
-                navigation.selectOnLeft = icons[i > column ? i - 1 : columnEnd].hgButton;
-                navigation.selectOnRight = icons[i < columnEnd ? i + 1 : column].hgButton;
+                navigation.selectOnLeft = icons[i > rowStart ? i - 1 : rowEnd].hgButton;
+                navigation.selectOnRight = icons[i < rowEnd ? i + 1 : rowStart].hgButton;
                 navigation.selectOnUp = i >= columnsNow ? icons[i - columnsNow].hgButton : owner.unreadyButton.gameObject.activeSelf ? owner.unreadyButton : owner.readyButton;
                 navigation.selectOnDown = i + columnsNow < icons.Length ? icons[i + columnsNow].hgButton : button;
                 button.navigation = navigation;
@@ -561,7 +560,7 @@ namespace QualityOfRoR2.Expansion
                 // top edge sits at top.
                 Box(left, safe, Vector2.zero, Vector2.zero, new Vector2(panel, menuHeight), new Vector2(82, top - menuHeight));
                 Fill(active, left);
-                Box(headers, safe, Vector2.zero, Vector2.zero, new Vector2(70, menuHeight), new Vector2(4, top - menuHeight));
+                Box(headers, safe, Vector2.zero, Vector2.zero, new Vector2(HeroMenuLayout.RailWidth, menuHeight), new Vector2(4, top - menuHeight));
                 Fill(content, active, 12, 8, 12, 8);
                 Box((RectTransform)heroTitle.transform, safe, Vector2.zero, Vector2.zero,
                     new Vector2(Math.Max(160, width - 424), 68), new Vector2(16, ribbon + 12));
