@@ -1262,8 +1262,8 @@ namespace QualityOfRoR2
                 return;
             // An explicit vote cancels any pending restore, so a saved choice cannot override it.
             pendingPreferences.Clear();
-            // A neutral vote is stored under the "@neutral" marker.
-            preferences.Remember(GameModeCatalog.GetGameModeName(PreGameController.instance.gameModeIndex), rule.globalName, choice?.globalName ?? "@neutral");
+            // A neutral vote is stored under the NeutralChoice marker.
+            preferences.Remember(GameModeCatalog.GetGameModeName(PreGameController.instance.gameModeIndex), rule.globalName, choice?.globalName ?? SelectionStore.NeutralChoice);
             // Saving is deferred by 0.4 s, so a quick run of votes ends in a single write.
             nextPreferenceSave = Time.unscaledTime + 0.4f;
         }
@@ -1330,7 +1330,7 @@ namespace QualityOfRoR2
                 foreach (KeyValuePair<string, string> pending in pendingPreferences.ToArray())
                 {
                     // A neutral entry is restored by finding its rule by name and voting -1.
-                    if (pending.Value == "@neutral")
+                    if (pending.Value == SelectionStore.NeutralChoice)
                     {
                         for (int ruleIndex = 0; ruleIndex < RuleCatalog.ruleCount; ruleIndex++)
                         {

@@ -6,7 +6,7 @@ namespace QualityOfRoR2.Expansion {
       if(stacks<=0 || float.IsNaN(fraction) || fraction<=0f || itemCap<=0 || remaining<=0) return 0;
       // Rounds up: 5 stacks at 0.5 want 3, then itemCap and remaining limit that.
       double want=(double)Math.Ceiling(stacks*(decimal)Math.Min(1f,fraction));
-      return (int)Math.Min(Math.Min((double)itemCap,remaining),want);
+      return (int)Math.Min(Math.Min(itemCap,remaining),want);
     }
   }
 }

@@ -81,14 +81,14 @@ namespace QualityOfRoR2.Expansion
                     if (!Ready(power, 2f)) continue; Add(power, body.corePosition, 8f, 1.5f, 3, .35f, AncientPowerRules.Strength(count, false), false);
                     // Only when the activation state is CastTinker. It grants up to min(4, count)
                     // temporary tier-1 items, each drawn from the run's treasure RNG; a pickup
-                    // with item index -1 is skipped.
+                    // with no item index is skipped.
                     if (activationState.EndsWith(".CastTinker", StringComparison.Ordinal) && Run.instance && body.inventory)
                     {
                         List<PickupIndex> pool = Run.instance.availableTier1DropList;
                         if (pool.Count > 0) for (int grant = 0; grant < Math.Min(4, count); grant++)
                             {
                                 PickupDef pickup = PickupCatalog.GetPickupDef(pool[Run.instance.treasureRng.RangeInt(0, pool.Count)]);
-                                if (pickup != null && (int)pickup.itemIndex != -1) body.inventory.GiveItemTemp(pickup.itemIndex, 1f);
+                                if (pickup != null && pickup.itemIndex != ItemIndex.None) body.inventory.GiveItemTemp(pickup.itemIndex, 1f);
                             }
                     }
                 }
@@ -392,13 +392,13 @@ namespace QualityOfRoR2.Expansion
                 case AncientPower.SoulBond:
                     // Bonds to the living ally within 30 units with the lowest combined health
                     // fraction. Ties go to the later member, and the caster is the fallback.
-                    Arm(power, shard, strength, 6, 100); HealthComponent self = body.healthComponent; float fraction = 1f;
+                    Arm(power, shard, strength, 6, 100); HealthComponent bonded = body.healthComponent; float fraction = 1f;
                     foreach (TeamComponent candidate in TeamComponent.GetTeamMembers(body.teamComponent.teamIndex))
                     {
                         CharacterBody ally = candidate ? candidate.body : null; HealthComponent health = ally ? ally.healthComponent : null;
-                        if (health && health.alive && ally != body && (ally.corePosition - body.corePosition).sqrMagnitude <= 900 && health.combinedHealthFraction <= fraction) { fraction = health.combinedHealthFraction; self = health; }
+                        if (health && health.alive && ally != body && (ally.corePosition - body.corePosition).sqrMagnitude <= 900 && health.combinedHealthFraction <= fraction) { fraction = health.combinedHealthFraction; bonded = health; }
                     }
-                    empowers[power].Ally = self; AncientEffects.Show(body, power, self.body ? self.body.corePosition : body.corePosition, 6, shard); return true;
+                    empowers[power].Ally = bonded; AncientEffects.Show(body, power, bonded.body ? bonded.body.corePosition : body.corePosition, 6, shard); return true;
                 default: return false;
             }
         }
@@ -522,8 +522,8 @@ namespace QualityOfRoR2.Expansion
             // Bulwark sweeps every 0.4 s. It destroys up to 4 enemy networked projectiles within
             // 10 units and within about 69.5° of aim (dot ≥ 0.35). Each one spends a charge of the
             // 12.
-            if (!Window(AncientPower.Bulwark, out Empower missile) || now < missile.Next) return;
-            missile.Next = now + .4f; var projectiles = InstanceTracker.GetInstancesList<RoR2.Projectile.ProjectileController>(); int destroyed = 0, inspected = 0;
+            if (!Window(AncientPower.Bulwark, out Empower bulwark) || now < bulwark.Next) return;
+            bulwark.Next = now + .4f; var projectiles = InstanceTracker.GetInstancesList<RoR2.Projectile.ProjectileController>(); int destroyed = 0, inspected = 0;
             Vector3 aim = body.inputBank ? body.inputBank.aimDirection : body.transform.forward;
             for (int i = projectiles.Count - 1; i >= 0 && destroyed < 4 && inspected++ < 128; i--)
             {
@@ -532,11 +532,11 @@ namespace QualityOfRoR2.Expansion
                 Vector3 direction = projectile.transform.position - body.corePosition;
                 if (direction.sqrMagnitude > 100 || Vector3.Dot(direction.normalized, aim) < .35f) continue;
                 NetworkServer.Destroy(projectile.gameObject); destroyed++;
-                if (--missile.Left <= 0) break;
+                if (--bulwark.Left <= 0) break;
             }
             // Fires a single missile per sweep, however many projectiles were destroyed.
             if (destroyed <= 0) return; Targets(body.corePosition, 35f);
-            if (hits.Count > 0) Arrow(hits[0], body.corePosition, body.damage * 1.6f * missile.Strength, true);
+            if (hits.Count > 0) Arrow(hits[0], body.corePosition, body.damage * 1.6f * bulwark.Strength, true);
             AncientEffects.Show(body, AncientPower.Bulwark, body.corePosition + aim * 2, 4);
         }
     }

@@ -29,7 +29,7 @@ namespace QualityOfRoR2.Expansion {
             foreach(var rule in ((string)report.Element("ruleBook") ?? "").Split(' '))
                 if(difficulties.TryGetValue(rule, out difficulty)) break;
             if(!Valid(difficulty)) yield break;
-            foreach(var player in report.Element("playerInfos")?.Elements("PlayerInfo") ?? System.Linq.Enumerable.Empty<XElement>()) {
+            foreach(var player in report.Element("playerInfos")?.Elements("PlayerInfo") ?? Enumerable.Empty<XElement>()) {
                 var body = (string)player.Element("bodyName");
                 // Only entries for this profile with a non-negative local slot count.
                 if((string)player.Element("userProfileFileName") == profile && int.TryParse((string)player.Element("localPlayerIndex"), out var slot) && slot >= 0 && Valid(body)) yield return Key(body, difficulty);
