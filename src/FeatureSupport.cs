@@ -107,14 +107,14 @@ namespace QualityOfRoR2
             }
             else
             {
-                LayoutElement template_layout=template.GetComponent<LayoutElement>();
+                LayoutElement templateLayout=template.GetComponent<LayoutElement>();
                 LayoutElement layout=go.AddComponent<LayoutElement>();
                 // Without a template LayoutElement the current rect width is used.
-                layout.preferredWidth=template_layout ? template_layout.preferredWidth : original.rect.width;
+                layout.preferredWidth=templateLayout ? templateLayout.preferredWidth : original.rect.width;
                 // Some panels leave preferredHeight at zero.  Preserve the vertical flex, but
                 // never let the other panels drive this extra button to a zero-height layout.
-                layout.preferredHeight=template_layout && template_layout.preferredHeight>0f
-                    ? template_layout.preferredHeight : Mathf.Max(40f,original.rect.height);
+                layout.preferredHeight=templateLayout && templateLayout.preferredHeight>0f
+                    ? templateLayout.preferredHeight : Mathf.Max(40f,original.rect.height);
             }
 
             Image background=go.AddComponent<Image>();

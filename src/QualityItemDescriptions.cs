@@ -47,14 +47,14 @@ namespace QualityOfRoR2
             }
 
             if(!item)return "This item is not currently installed.";
-            string d=Language.GetString(Language.IsTokenInvalid(item.descriptionToken)?item.pickupToken:item.descriptionToken);
+            string description=Language.GetString(Language.IsTokenInvalid(item.descriptionToken)?item.pickupToken:item.descriptionToken);
             // Clamped to [0, int.MaxValue-1] so current+1 cannot overflow; a count of -3 shows as
             // 0 and 1 stacks.
             int current=Math.Max(0, Math.Min(int.MaxValue-1, count));
             string now=Format(current), next=Format(current+1);
             // Both lines appear only when the current count has a description.
-            if(!string.IsNullOrEmpty(now)) d+="\n\n<style=cIsUtility>Base item scaling</style>\n"+current+" stack(s): "+now+"\n"+(current+1)+" stack(s): "+next;
-            return d;
+            if(!string.IsNullOrEmpty(now)) description+="\n\n<style=cIsUtility>Base item scaling</style>\n"+current+" stack(s): "+now+"\n"+(current+1)+" stack(s): "+next;
+            return description;
         }
 
         public static string Source(ItemDef item)

@@ -40,6 +40,6 @@ namespace QualityOfRoR2.Expansion {
     /// The ring lives 0.45s, growing from 30% to full radius while alpha fades to 0. At 0.225s it
     /// is 65% wide and half transparent.
     /// </summary>
-    void Update(){if(!line)return;age+=Time.deltaTime;if(age>=.45f){Destroy(gameObject);return;}float rr=radius*Mathf.Lerp(.3f,1f,age/.45f);color.a=1f-age/.45f;line.startColor=line.endColor=color;for(int i=0;i<48;i++){float a=i*Mathf.PI*2/48f;line.SetPosition(i,new Vector3(Mathf.Cos(a)*rr,.1f,Mathf.Sin(a)*rr));}}
+    void Update(){if(!line)return;age+=Time.deltaTime;if(age>=.45f){Destroy(gameObject);return;}float current=radius*Mathf.Lerp(.3f,1f,age/.45f);color.a=1f-age/.45f;line.startColor=line.endColor=color;for(int i=0;i<48;i++){float a=i*Mathf.PI*2/48f;line.SetPosition(i,new Vector3(Mathf.Cos(a)*current,.1f,Mathf.Sin(a)*current));}}
   }
 }

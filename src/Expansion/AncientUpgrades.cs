@@ -52,12 +52,12 @@ namespace QualityOfRoR2.Expansion {
                 // deferred.
                 if (replacers == null) return;
                 foreach (var replacer in replacers) {
-                    var rt = replacer.GetType();
+                    var replacerType = replacer.GetType();
                     legacyAdapters.Add(new ExistingAdapter {
-                        Body = rt.GetField("bodyName")?.GetValue(replacer) as string,
-                        Slot = (SkillSlot)(rt.GetField("slotIndex")?.GetValue(replacer) ?? SkillSlot.None),
-                        Original = rt.GetField("trgtDef")?.GetValue(replacer) as SkillDef,
-                        Replacement = rt.GetField("replDef")?.GetValue(replacer) as SkillDef
+                        Body = replacerType.GetField("bodyName")?.GetValue(replacer) as string,
+                        Slot = (SkillSlot)(replacerType.GetField("slotIndex")?.GetValue(replacer) ?? SkillSlot.None),
+                        Original = replacerType.GetField("trgtDef")?.GetValue(replacer) as SkillDef,
+                        Replacement = replacerType.GetField("replDef")?.GetValue(replacer) as SkillDef
                     });
                 }
                 // This is set only after every replacer was copied. An exception partway through,
@@ -146,15 +146,15 @@ namespace QualityOfRoR2.Expansion {
             // to avoid stacking a second upgrade.
             if (!legacyRegistryReady) return true;
             string name = BodyName(body);
-            foreach (var a in legacyAdapters) {
-                if (a.Body != name) continue;
+            foreach (var adapter in legacyAdapters) {
+                if (adapter.Body != name) continue;
                 var locator = body.skillLocator ? body.skillLocator : body.GetComponent<SkillLocator>();
                 if (!locator) continue;
-                var skill = a.Slot == SkillSlot.Primary ? locator.primary :
-                    a.Slot == SkillSlot.Secondary ? locator.secondary :
-                    a.Slot == SkillSlot.Utility ? locator.utility : locator.special;
+                var skill = adapter.Slot == SkillSlot.Primary ? locator.primary :
+                    adapter.Slot == SkillSlot.Secondary ? locator.secondary :
+                    adapter.Slot == SkillSlot.Utility ? locator.utility : locator.special;
                 var skillDef = planned ? planned : Definition(skill);
-                if (skillDef && (skillDef == a.Original || skillDef == a.Replacement)) return true;
+                if (skillDef && (skillDef == adapter.Original || skillDef == adapter.Replacement)) return true;
             }
             return false;
         }

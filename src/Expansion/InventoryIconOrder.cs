@@ -14,8 +14,8 @@ namespace QualityOfRoR2.Expansion {
             int tier = (first ? (int)first.tier : int.MaxValue).CompareTo(second ? (int)second.tier : int.MaxValue);
             if (tier != 0) return tier;
             int left = (int)a, right = (int)b;
-            int by = (right >= 0 && right < Stacks.Length ? Stacks[right] : 0).CompareTo(left >= 0 && left < Stacks.Length ? Stacks[left] : 0);
-            return by == 0 ? left.CompareTo(right) : by;
+            int byStacks = (right >= 0 && right < Stacks.Length ? Stacks[right] : 0).CompareTo(left >= 0 && left < Stacks.Length ? Stacks[left] : 0);
+            return byStacks == 0 ? left.CompareTo(right) : byStacks;
         }
     }
 }

@@ -76,21 +76,21 @@ internal sealed class LoadoutScrollPanel:MonoBehaviour {
 		content.pivot=new(0.5f,1f);
 		content.sizeDelta=Vector2.zero;
 		content.anchoredPosition=Vector2.zero;
-		VerticalLayoutGroup native=content.gameObject.AddComponent<VerticalLayoutGroup>();
+		VerticalLayoutGroup layout=content.gameObject.AddComponent<VerticalLayoutGroup>();
 		if(nativeLayout) {
-			native.padding=new(
+			layout.padding=new(
 				nativeLayout.padding.left,
 				nativeLayout.padding.right,
 				nativeLayout.padding.top,
 				nativeLayout.padding.bottom);
-			native.spacing=nativeLayout.spacing;
-			native.childAlignment=nativeLayout.childAlignment;
+			layout.spacing=nativeLayout.spacing;
+			layout.childAlignment=nativeLayout.childAlignment;
 		}
-		native.childControlWidth=true;
-		native.childControlHeight=true;
+		layout.childControlWidth=true;
+		layout.childControlHeight=true;
 		// Rows are not stretched vertically, so each keeps the height its layout set.
-		native.childForceExpandHeight=false;
-		native.childForceExpandWidth=true;
+		layout.childForceExpandHeight=false;
+		layout.childForceExpandWidth=true;
 		ContentSizeFitter fitter=content.gameObject.AddComponent<ContentSizeFitter>();
 		fitter.verticalFit=ContentSizeFitter.FitMode.PreferredSize;
 

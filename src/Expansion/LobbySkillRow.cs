@@ -18,16 +18,16 @@ internal abstract class LobbyRowLayout:MonoBehaviour {
 
 	protected void Size(float width,float height) {
 		state.Rect(Row);
-		LayoutElement l=state.Element(Row);
-		l.enabled=true;
-		l.ignoreLayout=false;
-		l.minWidth=0f;
+		LayoutElement element=state.Element(Row);
+		element.enabled=true;
+		element.ignoreLayout=false;
+		element.minWidth=0f;
 		// A preferred width of -1 leaves the width to the flexible share, while height is fixed at
 		// the given value.
-		l.preferredWidth=-1f;
-		l.flexibleWidth=1f;
-		l.minHeight=l.preferredHeight=height;
-		l.flexibleHeight=0f;
+		element.preferredWidth=-1f;
+		element.flexibleWidth=1f;
+		element.minHeight=element.preferredHeight=height;
+		element.flexibleHeight=0f;
 		Row.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal,width);
 	}
 
