@@ -24,20 +24,8 @@ namespace QualityOfRoR2.DebugCommands {
             if (!item || item.itemIndex == ItemIndex.None) return label + " is not loaded.";
             if (!Run.instance || Run.instance.isGameOverServer) return "Start an active run first.";
             string target = args.Length > (counted ? 2 : 1) ? args[args.Length - 1] : "self";
-            var users = NetworkUser.readOnlyInstancesList.Where(u => u && u.master).ToArray();
-            NetworkUser[] recipients;
-            if (target.Equals("self", StringComparison.OrdinalIgnoreCase)
-                || target.Equals("me", StringComparison.OrdinalIgnoreCase))
-                recipients = users.Where(u => u == context.Caller).ToArray();
-            else if (target.Equals("all", StringComparison.OrdinalIgnoreCase)) recipients = users;
-            else if (target.StartsWith("#") && uint.TryParse(target.Substring(1), out uint id))
-                recipients = users.Where(u => u.netId.Value == id).ToArray();
-            else
-                recipients = users.Where(u => u.userName.Equals(target, StringComparison.OrdinalIgnoreCase)).ToArray();
-            if (recipients.Length == 0) return "Player not found. Use belnelin players.";
-            // As with gold, only "all" may match several players.
-            if (recipients.Length > 1 && !target.Equals("all", StringComparison.OrdinalIgnoreCase))
-                return "Player name is ambiguous. Use #id from belnelin players.";
+            string refusal = GoldCommands.Recipients(context, target, out NetworkUser[] recipients);
+            if (refusal != null) return refusal;
             foreach (var user in recipients) user.master.inventory.GiveItem(item, count);
             return "Gave " + count.ToString("N0") + " " + label + " each to "
                 + string.Join(", ", recipients.Select(u => u.userName)) + ".";

@@ -46,13 +46,12 @@ namespace QualityOfRoR2.DebugCommands {
     internal sealed class GoldCommands : ICommandModule {
         public string Name => "gold";
 
-        public string Execute(CommandContext context, string[] args) {
-            if (args.Length < 1 || args.Length > 2 || !CommandText.Amount(args[0], out int amount))
-                return "Usage: belnelin gold <1–1000000> [self|all|#id|\"player name\"]";
-            if (!Run.instance || Run.instance.isGameOverServer) return "Start an active run first.";
-            string target = args.Length == 2 ? args[1] : "self";
+        /// <summary>
+        /// Resolves self|me, all, #id or a player name among users with a master. Returns the
+        /// refusal to show, or null once recipients holds the players to serve.
+        /// </summary>
+        internal static string Recipients(CommandContext context, string target, out NetworkUser[] recipients) {
             var users = NetworkUser.readOnlyInstancesList.Where(u => u && u.master).ToArray();
-            NetworkUser[] recipients;
             if (target.Equals("self", StringComparison.OrdinalIgnoreCase)
                 || target.Equals("me", StringComparison.OrdinalIgnoreCase))
                 recipients = users.Where(u => u == context.Caller).ToArray();
@@ -62,10 +61,20 @@ namespace QualityOfRoR2.DebugCommands {
             else
                 recipients = users.Where(u => u.userName.Equals(target, StringComparison.OrdinalIgnoreCase)).ToArray();
             if (recipients.Length == 0) return "Player not found. Use belnelin players.";
-            // Several users with the same name are refused so gold does not go to an unintended
-            // player. Only "all" may match many.
+            // Several users with the same name are refused so gold or items do not go to an
+            // unintended player. Only "all" may match many.
             if (recipients.Length > 1 && !target.Equals("all", StringComparison.OrdinalIgnoreCase))
                 return "Player name is ambiguous. Use #id from belnelin players.";
+            return null;
+        }
+
+        public string Execute(CommandContext context, string[] args) {
+            if (args.Length < 1 || args.Length > 2 || !CommandText.Amount(args[0], out int amount))
+                return "Usage: belnelin gold <1–1000000> [self|all|#id|\"player name\"]";
+            if (!Run.instance || Run.instance.isGameOverServer) return "Start an active run first.";
+            string target = args.Length == 2 ? args[1] : "self";
+            string refusal = Recipients(context, target, out NetworkUser[] recipients);
+            if (refusal != null) return refusal;
             foreach (var user in recipients) {
                 // Caps the grant so the balance cannot pass uint.MaxValue. With 4,294,967,000 gold
                 // held, a request for 1,000 grants 295, and a full balance grants nothing.
