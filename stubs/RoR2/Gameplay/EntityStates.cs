@@ -1,4 +1,4 @@
-// Stand-in for the game: entity states (EntityState and its lifecycle, SerializableEntityStateType, InterruptPriority)
+// Stand-in for the game: entity states (EntityState and its lifecycle, SerializableEntityStateType)
 // and the states the plug-in names: Idle, chest and barrel states, Drifter salvage and tinker, Croco's disease shot.
 using System;
 using RoR2;
@@ -6,8 +6,6 @@ using UnityEngine;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Skill = 1 }
-
     [Serializable] public struct SerializableEntityStateType
     {
         Type type;
